@@ -1,5 +1,6 @@
 // A stand-in for the WebView2 runtime, the Windows-only Edge browser engine, which cannot run
-// here. It renders nothing: a navigation only tells whether the page's host answers on TCP.
+// here. It renders nothing: a navigation only tells whether the page's host answers on TCP, and
+// what the page's script would start comes from the public methods that say "As the page... would".
 using System;
 using System.IO;
 using System.Net.Sockets;
@@ -63,6 +64,35 @@ namespace Microsoft.Web.WebView2.Core
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(opened));
         }
 
+        /// <summary>As the page's window.open, or a link with target _blank, would.</summary>
+        public void OpenWindow(string uri) => NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs(uri));
+
+        /// <summary>
+        /// As a download that the page starts would: once the handlers' deferral is completed, or at
+        /// once where they took none, content is written to ResultFilePath unless they cancelled.
+        /// </summary>
+        public void Download(string uri, string mimeType, string resultFilePath, byte[] content)
+        {
+            CoreWebView2DownloadStartingEventArgs e = new CoreWebView2DownloadStartingEventArgs(new CoreWebView2DownloadOperation(uri, mimeType), resultFilePath);
+            e.Finish = () => { if (!e.Cancel) e.DownloadOperation.Write(e.ResultFilePath, content); };
+            DownloadStarting?.Invoke(this, e);
+            if (!e.Deferred) e.Finish();
+        }
+
+        /// <summary>As the page asking for a permission would; returns the State the handlers left.</summary>
+        public CoreWebView2PermissionState RequestPermission()
+        {
+            CoreWebView2PermissionRequestedEventArgs e = new CoreWebView2PermissionRequestedEventArgs();
+            PermissionRequested?.Invoke(this, e);
+            return e.State;
+        }
+
+        /// <summary>As an element of the page entering or leaving full screen would.</summary>
+        public void SetFullScreenElement(bool contains) { ContainsFullScreenElement = contains; ContainsFullScreenElementChanged?.Invoke(this, null); }
+
+        /// <summary>As a crash of the page's renderer process would.</summary>
+        public void CrashRenderer() => ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs());
+
         private static bool Opens(string uri)
         {
             try
@@ -101,6 +131,13 @@ namespace Microsoft.Web.WebView2.Core
         public string MimeType { get; }
         public CoreWebView2DownloadState State { get; private set; }
         public event EventHandler<object> StateChanged;
+
+        internal void Write(string path, byte[] content)
+        {
+            try { File.WriteAllBytes(path, content); State = CoreWebView2DownloadState.Completed; }
+            catch (Exception) { State = CoreWebView2DownloadState.Interrupted; }
+            StateChanged?.Invoke(this, null);
+        }
     }
 
     public class CoreWebView2DownloadStartingEventArgs : EventArgs
@@ -110,10 +147,17 @@ namespace Microsoft.Web.WebView2.Core
         public string ResultFilePath { get; set; }
         public bool Cancel { get; set; }
         public bool Handled { get; set; }
-        public CoreWebView2Deferral GetDeferral() => new CoreWebView2Deferral();
+        internal Action Finish;
+        internal bool Deferred;
+        public CoreWebView2Deferral GetDeferral() { Deferred = true; return new CoreWebView2Deferral(Finish); }
     }
 
-    public class CoreWebView2Deferral { public void Complete() { } }
+    public class CoreWebView2Deferral
+    {
+        private readonly Action complete;
+        internal CoreWebView2Deferral(Action complete) { this.complete = complete; }
+        public void Complete() => complete();
+    }
     public class CoreWebView2PermissionRequestedEventArgs : EventArgs { public CoreWebView2PermissionState State { get; set; } }
     public class CoreWebView2ProcessFailedEventArgs : EventArgs { }
 }

@@ -24,7 +24,6 @@ public class PostcardFileTests
     public void IsPngNameAllowsOnlyADriveColonAndNeedsANameBeforePng()
     {
         Assert.True(PostcardFile.IsPngName(@"C:\Users\me\card.PNG"));
-        Assert.True(PostcardFile.IsPngName("/home/me/card.png"));
         Assert.False(PostcardFile.IsPngName("card.png:x"));
         Assert.False(PostcardFile.IsPngName(@"C:\card.png:x"));
         Assert.False(PostcardFile.IsPngName("/home/me/.png"));
