@@ -218,7 +218,7 @@ internal sealed class HarborWindow : Form
     {
         if (!full)
         {
-            previousBounds = Bounds; previousState = WindowState;
+            previousBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds; previousState = WindowState;
             // A maximized form would ignore the new Bounds, so the state is reset to Normal first.
             WindowState = FormWindowState.Normal; FormBorderStyle = FormBorderStyle.None;
             Bounds = Screen.FromControl(this).Bounds; toolbar.Visible = false; full = true;
