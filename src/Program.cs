@@ -21,8 +21,8 @@ internal static class PostcardFile
         {
             // A drive-letter colon at index 1 is allowed. Any other colon rejects the path, so
             // names such as "card.png:x" fail.
-            int verbatim = path.Length > 1 && char.IsLetter(path[0]) && path[1] == ':' ? 2 : 0;
-            if (path.IndexOf(':', verbatim) >= 0) return false;
+            int start = path.Length > 1 && char.IsLetter(path[0]) && path[1] == ':' ? 2 : 0;
+            if (path.IndexOf(':', start) >= 0) return false;
             string file = Path.GetFileName(path);
             // More than four characters means the name has something before ".png".
             return file.Length > 4 && file.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && string.Equals(Path.GetExtension(file), ".png", StringComparison.OrdinalIgnoreCase);
